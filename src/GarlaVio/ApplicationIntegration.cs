@@ -2,8 +2,8 @@ namespace GarlaVio
 {
 	public static class InstallerTrust
 	{
-		public const string BaseUrl = "https://downloads.example/updates/";
-		public const string FallbackBaseUrl = "https://downloads.example/updates/";
+		public const string PrincipalOrigin = "https://downloads.example/updates/";
+		public const string AlternateOrigin = "https://downloads.example/updates/";
 		/// <summary>
 		/// Same key text as Protocol.PublicKey in LostSelfUpdate.
 		/// </summary>

@@ -85,6 +85,8 @@ public static class Program
 {
  [STAThread]public static int Main(string[] args)
  {
+  // Serves BouncyCastle from the embedded copy, before any of its types is used.
+  LostSelfUpdate.Protocol.LoadCrypto();
   // Any failure returns 1. For the staging modes the message is also written to error.txt in the
   // stage folder.
   try
@@ -124,7 +126,7 @@ public static class Program
     return 0;
    }
    // Runs with no window: progress reports are dropped and there is no way to cancel.
-   if(args.Length>=3&&args[0]=="--stage-silent"){Downloader.Prepare(args[1],args[2],new Progress<Status>()).GetAwaiter().GetResult();return 0;}
+   if(args.Length>=3&&args[0]=="--stage-silent"){Downloader.Prepare(args[1],args[2],new Progress<Status>(),CancellationToken.None).GetAwaiter().GetResult();return 0;}
    // Expects exactly a stage folder, an install folder and a language. The process exit code is
    // the window's Result.
    if(args.Length!=4||args[0]!="--stage")return 1;
