@@ -37,6 +37,20 @@ namespace GarlaVio.Tests
 		}
 
 		[Fact]
+		public void TrailerPlaysAndStops()
+		{
+			string mode = Temp();
+			Assert.Equal(0, Program.Main(new[] { "--media-test", mode }));
+			Assert.Equal("playing", File.ReadAllText(mode));
+			using (var window = new DownloadWindow("", "", "english", true))
+			{
+				Assert.True(window.ToggleVideo());
+				Assert.False(window.ToggleVideo());
+				Assert.StartsWith("unavailable", window.VideoMode);
+			}
+		}
+
+		[Fact]
 		public void DisplayShowsGigabytesAndPercent()
 		{
 			using (var window = new DownloadWindow("", "", "english", true))
