@@ -54,15 +54,17 @@ namespace GarlaVio
 		{
 			try
 			{
+				// A player that is still live is stopped first, and its temp file deleted.
+				Stop();
 				// The native player takes a file path, so the resource is copied to a unique temp
-				// file, which Stop deletes.
+				// file, which Stop deletes. The file is made only once the resource is found.
 				videoPath = Path.Combine(Path.GetTempPath(), "MineVik-trailer-" + Guid.NewGuid().ToString("N") + ".mp4");
 				using (Stream source = LostTheme.Resource("trailer"))
-				using (FileStream target = File.Create(videoPath))
 				{
 					if (source == null)
 						return false;
-					source.CopyTo(target);
+					using (FileStream target = File.Create(videoPath))
+						source.CopyTo(target);
 				}
 				Visible = true;
 				int error;

@@ -48,6 +48,14 @@ namespace GarlaVio.Tests
 				Assert.False(window.ToggleVideo());
 				Assert.StartsWith("unavailable", window.VideoMode);
 			}
+			string[] before = Directory.GetFiles(Path.GetTempPath(), "MineVik-trailer-*");
+			using (var video = new LostVideo())
+			{
+				Assert.True(video.Play());
+				Assert.True(video.Play());
+				video.Stop();
+			}
+			Assert.Equal(before, Directory.GetFiles(Path.GetTempPath(), "MineVik-trailer-*"));
 		}
 
 		[Fact]
