@@ -142,9 +142,9 @@ public static class LostTheme
  public static Stream Resource(string name)=>System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("lost."+name);
  /// <summary>
  /// A missing resource becomes a 1x1 bitmap, which Cover skips because its width is under 2. The
- /// copy into a new Bitmap lets the stream be disposed.
+ /// copy into a new Bitmap lets the stream and the decoded image be disposed.
  /// </summary>
- public static Image Picture(string name){using(Stream stream=Resource(name))return stream==null?new Bitmap(1,1):new Bitmap(Image.FromStream(stream));}
+ public static Image Picture(string name){using(Stream stream=Resource(name)){if(stream==null)return new Bitmap(1,1);using(Image decoded=Image.FromStream(stream))return new Bitmap(decoded);}}
  public static Icon AppIcon(){using(Stream stream=Resource("icon"))return stream==null?null:new Icon(stream);}
  /// <summary>
  /// Crops to fill the target. Capture mode drops the top 8% of the source first. For example,
@@ -175,7 +175,7 @@ public sealed class LostBackdrop:Control
  string Caption(){string[] english={"Legends awaken.","Face the dragon.","The frozen realm.","Beyond the throne.","Return to LOST."};string[] arabic={"تستيقظ الأساطير","واجه التنين","مملكة الجليد","ما وراء العرش","عُد إلى عالم LOST"};string[] french={"Les légendes s'éveillent.","Face au dragon.","Le royaume gelé.","Au-delà du trône.","Retour dans LOST."};return Language=="arabic"?arabic[Scene%images.Length]:Language=="french"?french[Scene%images.Length]:english[Scene%images.Length];}
  protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;LostTheme.Cover(g,images[Scene%images.Length],ClientRectangle,false);using(var shade=new System.Drawing.Drawing2D.LinearGradientBrush(ClientRectangle,Color.FromArgb(185,8,6,8),Color.FromArgb(250,8,6,8),90))g.FillRectangle(shade,ClientRectangle);Rectangle screen=new Rectangle(24,148,Width-48,Math.Max(100,Math.Min((Width-48)*9/16,Height-295)));using(var brush=new SolidBrush(Color.FromArgb(10,8,10)))g.FillRectangle(brush,screen);LostTheme.Contain(g,images[Scene%images.Length],screen);using(var pen=new Pen(Color.FromArgb(144,108,55)))g.DrawRectangle(pen,screen);
   // The counter is one-based for display.
-  g.DrawImage(logo,28,26,Math.Min(240,Width-56),Math.Min(100,(Width-56)*100/240));using(Font small=new Font("Segoe UI",9F,FontStyle.Bold),white=new Font("Segoe UI",24F,FontStyle.Bold))using(SolidBrush gold=new SolidBrush(LostTheme.Gold),text=new SolidBrush(Color.FromArgb(244,235,221))){g.DrawString("LOST / ART COLLECTION  "+(Scene+1)+" / "+SceneCount,small,gold,30,Height-126);g.DrawString(Caption(),white,text,new RectangleF(26,Height-108,Width-52,42),new StringFormat{FormatFlags=Language=="arabic"?StringFormatFlags.DirectionRightToLeft:0});}
+  g.DrawImage(logo,28,26,Math.Min(240,Width-56),Math.Min(100,(Width-56)*100/240));using(Font small=new Font("Segoe UI",9F,FontStyle.Bold),white=new Font("Segoe UI",24F,FontStyle.Bold))using(SolidBrush gold=new SolidBrush(LostTheme.Gold),text=new SolidBrush(Color.FromArgb(244,235,221))){g.DrawString("LOST / ART COLLECTION  "+(Scene+1)+" / "+SceneCount,small,gold,30,Height-126);using(StringFormat format=new StringFormat{FormatFlags=Language=="arabic"?StringFormatFlags.DirectionRightToLeft:0})g.DrawString(Caption(),white,text,new RectangleF(26,Height-108,Width-52,42),format);}
  }
  protected override void Dispose(bool disposing){if(disposing){foreach(var image in images)image.Dispose();logo.Dispose();}base.Dispose(disposing);}
 }
