@@ -19,7 +19,7 @@ namespace GarlaVio {
         /// queue here. The slot is released after each attempt, so the retry delay does not hold
         /// it.
         /// </summary>
-        private static readonly SemaphoreSlim Network = new SemaphoreSlim(4);
+        private static readonly SemaphoreSlim Network = new SemaphoreSlim(Connections);
         private const int Connections = 4;
         private const long ChunkSize = 16L * 1024L * 1024L;
 
@@ -81,7 +81,7 @@ namespace GarlaVio {
                 await ReceivePatcher(client, PatcherLatest, buffer, 65536, null, cancel).ConfigureAwait(false);
                 signed = buffer.ToArray();
             }
-            var descriptor = LostSelfUpdate.Protocol.Verify(signed, "0GFi3bYLHjwfY6I4VrR6V+xI2daaBgVE3YMOmsDRK6E=");
+            var descriptor = LostSelfUpdate.Protocol.Verify(signed, LostSelfUpdate.Protocol.PublicKey);
             if (LostSelfUpdate.Protocol.Version(descriptor.Version) < new Version("0.5.3")) throw new InvalidDataException("Obsolete patcher overlay");
             string resources = Path.Combine(data, "Patcher", "resources");
             string app = Path.Combine(resources, "app.asar");
@@ -89,8 +89,8 @@ namespace GarlaVio {
             string state = Path.Combine(resources, ".lost-self-update");
             PatcherPublicPath(data, app); PatcherPublicPath(data, overlay); PatcherPublicPath(data, state);
             LostSelfUpdate.Protocol.GameBootstrap(File.ReadAllBytes(Path.Combine(resources, "platform-release.signed.json")));
-            if (Integrity.Digest(Path.Combine(data, "Patcher", "Lost_patcher.exe")) != "c99a56d653220a8bf209b0b9ae2424ec1f1580946d1bf3395a968eb211a4f1b5" || Integrity.Digest(Path.Combine(data, "Lost_patcher.exe")) != "57fa20577abf3e9f00309682aa76eaf17d2a17299c55e03112e3902a6351c1a8") throw new InvalidDataException("Runtime/bridge identity mismatch");
-            if (Directory.Exists(state) && File.Exists(Path.Combine(state, "highest.signed.json"))) LostSelfUpdate.Protocol.Successor(descriptor, LostSelfUpdate.Protocol.Verify(File.ReadAllBytes(Path.Combine(state, "highest.signed.json")), "0GFi3bYLHjwfY6I4VrR6V+xI2daaBgVE3YMOmsDRK6E="));
+            if (Integrity.Digest(Path.Combine(data, "Patcher", "Lost_patcher.exe")) != LostSelfUpdate.Protocol.Runtime || Integrity.Digest(Path.Combine(data, "Lost_patcher.exe")) != LostSelfUpdate.Protocol.Bridge) throw new InvalidDataException("Runtime/bridge identity mismatch");
+            if (Directory.Exists(state) && File.Exists(Path.Combine(state, "highest.signed.json"))) LostSelfUpdate.Protocol.Successor(descriptor, LostSelfUpdate.Protocol.Verify(File.ReadAllBytes(Path.Combine(state, "highest.signed.json")), LostSelfUpdate.Protocol.PublicKey));
             progress.Report(new Status { Name = "LOST Patcher " + descriptor.Version, Total = descriptor.Size });
             // CreateNew makes a leftover overlay from an earlier attempt fail here rather than be
             // appended to or reused.
@@ -109,7 +109,7 @@ namespace GarlaVio {
             // bytes.
             foreach (var name in new[] { "committed.signed.json", "highest.signed.json" }) using (var file = new FileStream(Path.Combine(state, name), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { file.Write(signed, 0, signed.Length); file.Flush(true); }
             if (Integrity.Digest(app) != descriptor.Hash) throw new InvalidDataException("Final patcher overlay mismatch");
-            LostSelfUpdate.Protocol.Verify(File.ReadAllBytes(Path.Combine(state, "committed.signed.json")), "0GFi3bYLHjwfY6I4VrR6V+xI2daaBgVE3YMOmsDRK6E=");
+            LostSelfUpdate.Protocol.Verify(File.ReadAllBytes(Path.Combine(state, "committed.signed.json")), LostSelfUpdate.Protocol.PublicKey);
         }
 
         public static HttpClient Client() {
@@ -371,28 +371,27 @@ namespace GarlaVio {
             string data = Path.Combine(stage, "data"); Directory.CreateDirectory(data);
             // Lowest accepted manifest sequence. Receipts from the existing install can only raise
             // it.
-            long sequence = 1795945963L;
-            const string trust = "0GFi3bYLHjwfY6I4VrR6V+xI2daaBgVE3YMOmsDRK6E=";
+            long sequence = InstallerTrust.MinimumSequence;
             string receiptPath = Path.Combine(installed, "installation-release.json");
             if (File.Exists(receiptPath)) {
                 if ((File.GetAttributes(receiptPath) & FileAttributes.ReparsePoint) != 0 || new FileInfo(receiptPath).Length > 2 * 1024 * 1024L) throw new InvalidDataException("Unsafe installation receipt");
                 // Minimum 0 accepts any valid old receipt. Its sequence then stops the new
                 // manifest from being older.
-                sequence = Math.Max(sequence, Integrity.Verify(File.ReadAllBytes(receiptPath), trust, 0).Sequence);
+                sequence = Math.Max(sequence, Integrity.Verify(File.ReadAllBytes(receiptPath), InstallerTrust.PublicKey, 0).Sequence);
             }
             string legacyModules = Integrity.Child(installed, "lib/player_modules.inf");
             legacyModules = Path.Combine(installed, ".lost-update-v2", "installed-release.signed.json");
             if (Directory.Exists(Path.GetDirectoryName(legacyModules)) && (File.GetAttributes(Path.GetDirectoryName(legacyModules)) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Unsafe installed release metadata link");
             if (File.Exists(legacyModules)) {
                 if ((File.GetAttributes(legacyModules) & FileAttributes.ReparsePoint) != 0 || new FileInfo(legacyModules).Length > 2 * 1024 * 1024L) throw new InvalidDataException("Unsafe installed release metadata");
-                sequence = Math.Max(sequence, Integrity.Verify(File.ReadAllBytes(legacyModules), trust, 0, false).Sequence);
+                sequence = Math.Max(sequence, Integrity.Verify(File.ReadAllBytes(legacyModules), InstallerTrust.PublicKey, 0, false).Sequence);
             }
             // A supplied client is disposed here too.
             using (var client = suppliedClient ?? Client()) {
                 const int smokeAttempts = 3;
                 for (int smokeAttempt = 0; smokeAttempt < smokeAttempts; smokeAttempt++) {
                     byte[] manifestData = await Manifest(client, cancel).ConfigureAwait(false);
-                    Release release = Integrity.Verify(manifestData, trust, sequence, false);
+                    Release release = Integrity.Verify(manifestData, InstallerTrust.PublicKey, sequence, false);
                     List<GameFile> candidates = release.Files.ToList();
                     if (InstallerTrust.SmokeOnly) candidates = candidates.Where(x => x.Name == "config/mouse.cfg").ToList();
                     long total = candidates.Sum(x => x.Size), done = 0;
@@ -403,9 +402,9 @@ namespace GarlaVio {
                     long maxBytes = Math.Max(1048576L, Math.Min(268435456L, total / 10));
                     long largestDescriptor = candidates.Max(x => x.Size);
                     // Covers the missing bytes, one extra copy of the largest file for its
-                    // partial, the headroom and two fixed allowances. 277710301 is the launcher
-                    // archive size used in PrepareLauncher.
-                    long required = total - preservedBytes + largestDescriptor + maxBytes + 509107352L + 277710301L;
+                    // partial, the headroom and two fixed allowances: the installed launcher and
+                    // the launcher archive fetched in PrepareLauncher.
+                    long required = total - preservedBytes + largestDescriptor + maxBytes + InstallerTrust.InstalledLauncherSize + LauncherDownloadTrust.Size;
                     // Decimal GB, rounded up. For example, 4.2e9 bytes reports 5 GB.
                     if (new DriveInfo(Path.GetPathRoot(stage)).AvailableFreeSpace < required) throw new IOException("Insufficient disk space. Choose a drive with at least " + Math.Ceiling(required / 1000000000.0) + " GB free.");
                     int cursor = -1;
@@ -460,7 +459,7 @@ namespace GarlaVio {
                         }
                     } finally { stop.Dispose(); }
                     byte[] current1 = await Manifest(client, cancel).ConfigureAwait(false);
-                    Release currentRelease = Integrity.Verify(current1, trust, release.Sequence, false);
+                    Release currentRelease = Integrity.Verify(current1, InstallerTrust.PublicKey, release.Sequence, false);
                     // If the manifest changed, the floor rises and the round restarts. Staged
                     // files that match the new rows are kept.
                     if (!currentRelease.Signed.SequenceEqual(manifestData)) {
@@ -477,7 +476,7 @@ namespace GarlaVio {
                     await PrepareLauncher(stage, data, candidates, client, progress, cancel).ConfigureAwait(false);
                     // Checked once more after the launcher step, because that can take long.
                     byte[] current2 = await Manifest(client, cancel).ConfigureAwait(false);
-                    Release latestRelease = Integrity.Verify(current2, trust, release.Sequence, false);
+                    Release latestRelease = Integrity.Verify(current2, InstallerTrust.PublicKey, release.Sequence, false);
                     if (!latestRelease.Signed.SequenceEqual(manifestData)) {
                         sequence = latestRelease.Sequence;
                         continue;
@@ -556,10 +555,10 @@ namespace GarlaVio {
             // Game and launcher names must not overlap, so staging cleanup and verification never
             // fight over a file.
             if (gameFiles.Any(x => rows.ContainsKey(x.Name))) throw new InvalidDataException("Game and launcher path collision");
-            var row = new GameFile { Name = "launcher-runtime.zip", Size = 277710301, Hash = "ae6fe4583a9e0ce308ce208c60125ef3a14c459f60f877e85502b45b23d7e337" };
+            var row = new GameFile { Name = "launcher-runtime.zip", Size = LauncherDownloadTrust.Size, Hash = LauncherDownloadTrust.Hash };
             string temp = Path.Combine(stage, "launcher-runtime.zip");
             // An archive left valid from an earlier round is not downloaded again.
-            if (!Integrity.MatchesExact(temp, row)) await Fetch(client, new Uri("https://downloads.example/installer-assets/game-downloader-052/" + row.Hash + ".zip"), temp, row, n => progress.Report(new Status { Done = n, Total = row.Size, Name = "LOST Patcher 0.5.2" }), cancel).ConfigureAwait(false);
+            if (!Integrity.MatchesExact(temp, row)) await Fetch(client, new Uri(LauncherDownloadTrust.Url), temp, row, n => progress.Report(new Status { Done = n, Total = row.Size, Name = "LOST Patcher 0.5.2" }), cancel).ConfigureAwait(false);
             ExtractLauncher(temp, data, row.Hash, row.Size, rows, cancel);
             // Runs after extraction because it checks the unpacked executables and replaces
             // app.asar.

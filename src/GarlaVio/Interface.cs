@@ -118,7 +118,7 @@ public static class Program
    {
     using(HttpClient client=Downloader.Client())
     {
-     Release release=Integrity.Verify(Downloader.Manifest(client,CancellationToken.None).GetAwaiter().GetResult(),"0GFi3bYLHjwfY6I4VrR6V+xI2daaBgVE3YMOmsDRK6E=",1795945963L,false);
+     Release release=Integrity.Verify(Downloader.Manifest(client,CancellationToken.None).GetAwaiter().GetResult(),InstallerTrust.PublicKey,InstallerTrust.MinimumSequence,false);
      // Reached only if verification did not throw, so trusted=true is written only for a verified
      // release.
      File.WriteAllText(args[1],Integrity.Json().Serialize(new{version=release.Id,sequence=release.Sequence,files=release.Files.Count,trusted=true}));

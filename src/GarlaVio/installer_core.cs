@@ -91,8 +91,8 @@ namespace GarlaVio
       // Without an explicit channel, ids ending in "_test" or containing "_experimental_" count as
       // "test". Only "main" is accepted.
       row.Channel = payload.TryGetValue("channel", out object channelValue) ? (string)channelValue : row.Id.EndsWith("_test") || row.Id.Contains("_experimental_") ? "test" : "main";
-      if (row.Channel != "main") throw new InvalidDataException("Signed installer channel mismatch");
-      if (row.PlatformEpoch != 0 && row.PlatformEpoch != 3) throw new InvalidDataException("Unknown platform epoch");
+      if (row.Channel != InstallerTrust.Channel) throw new InvalidDataException("Signed installer channel mismatch");
+      if (row.PlatformEpoch != 0 && row.PlatformEpoch != InstallerTrust.PlatformEpoch) throw new InvalidDataException("Unknown platform epoch");
       if (row.Sequence < minimum || !Regex.IsMatch(row.Id, @"\A[A-Za-z0-9_]+\z")) throw new InvalidDataException("Outdated or invalid game release");
       // Names are compared without regard to case, so names differing only in case count as
       // duplicates.
@@ -118,7 +118,7 @@ namespace GarlaVio
           var file = row.Files.FirstOrDefault(x => x.Name == name);
           // Templates are allowed only in epoch 3, at most four, and each must name a listed file.
           // The base64 seed is capped at 128 characters, which decodes to at most 96 bytes.
-          if (row.PlatformEpoch != 3 || expected == null || format != expected || !templates.Add(name) || templates.Count > 4 || file == null ||
+          if (row.PlatformEpoch != InstallerTrust.PlatformEpoch || expected == null || format != expected || !templates.Add(name) || templates.Count > 4 || file == null ||
               ((string)template["initial"]).Length > 128) throw new InvalidDataException("Invalid signed preference policy");
           byte[] bytes = Convert.FromBase64String((string)template["initial"]);
           // Set before ValidPreference, because that method chooses its rules from this field.
@@ -126,9 +126,9 @@ namespace GarlaVio
           if (bytes.Length != file.Size || BytesDigest(bytes) != file.Hash || !ValidPreference(file, bytes)) throw new InvalidDataException("Invalid preference seed");
         }
       }
-      if (row.PlatformEpoch == 3) {
+      if (row.PlatformEpoch == InstallerTrust.PlatformEpoch) {
         var indexes = row.Files.Where(x => Regex.IsMatch(x.Name, @"\Apack/[^/]+\.idx\z")).ToList();
-        bool authenticated = row.ChunkProtocol == 2 && row.Channel == "main" && indexes.Count != 0 &&
+        bool authenticated = row.ChunkProtocol == 2 && row.Channel == InstallerTrust.Channel && indexes.Count != 0 &&
           names.Contains("pack/root.idx") && names.Contains("pack/root.data") &&
           names.Contains("lib/player_modules.inf") &&
           !indexes.Any(x => !names.Contains(x.Name.Substring(0, x.Name.Length - 4) + ".data") || !names.Contains(x.Name + ".sig"));
