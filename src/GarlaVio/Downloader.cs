@@ -27,10 +27,10 @@ namespace GarlaVio {
             // Only the descriptor URL or a content-addressed object named by 64 lowercase hex
             // digits is fetched, so a descriptor's Hash cannot point the download anywhere else.
             if (url != PatcherLatest && !System.Text.RegularExpressions.Regex.IsMatch(url, @"\Ahttps://downloads\.example/patcher/main/objects/[a-f0-9]{64}\.asar\z")) throw new InvalidDataException("Noncanonical patcher URL");
-            using (var stalls = CancellationTokenSource.CreateLinkedTokenSource(cancel))
+            using (var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancel))
             using (var request = new HttpRequestMessage(HttpMethod.Get, url))
-            using (var operation = CancellationTokenSource.CreateLinkedTokenSource(stalls.Token)) {
-                stalls.CancelAfter(expected == null ? 30000 : 300000);
+            using (var operation = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token)) {
+                deadline.CancelAfter(expected == null ? 30000 : 300000);
                 operation.CancelAfter(expected == null ? 10000 : 30000);
                 request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("identity"));
                 request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
@@ -65,11 +65,11 @@ namespace GarlaVio {
         /// Throws unless file lies strictly below root, or if any existing component from file up
         /// to and including root is a reparse point. Components that do not exist yet are skipped.
         /// </summary>
-        private static void PatcherPublicPath(string root, string file) {
-            string base1 = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+        private static void CheckPatcherPath(string root, string file) {
+            string fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
             string path = Path.GetFullPath(file);
-            if (!path.StartsWith(base1 + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Patcher staging path escaped");
-            while (path != null && path.Length >= base1.Length) {
+            if (!path.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Patcher staging path escaped");
+            while (path != null && path.Length >= fullRoot.Length) {
                 if ((File.Exists(path) || Directory.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Linked patcher staging path");
                 path = Path.GetDirectoryName(path);
             }
@@ -87,7 +87,7 @@ namespace GarlaVio {
             string app = Path.Combine(resources, "app.asar");
             string overlay = Path.Combine(resources, "overlay.asar");
             string state = Path.Combine(resources, ".lost-self-update");
-            PatcherPublicPath(data, app); PatcherPublicPath(data, overlay); PatcherPublicPath(data, state);
+            CheckPatcherPath(data, app); CheckPatcherPath(data, overlay); CheckPatcherPath(data, state);
             LostSelfUpdate.Protocol.GameBootstrap(File.ReadAllBytes(Path.Combine(resources, "platform-release.signed.json")));
             if (Integrity.Digest(Path.Combine(data, "Patcher", "Lost_patcher.exe")) != LostSelfUpdate.Protocol.Runtime || Integrity.Digest(Path.Combine(data, "Lost_patcher.exe")) != LostSelfUpdate.Protocol.Bridge) throw new InvalidDataException("Runtime/bridge identity mismatch");
             if (Directory.Exists(state) && File.Exists(Path.Combine(state, "highest.signed.json"))) LostSelfUpdate.Protocol.Successor(descriptor, LostSelfUpdate.Protocol.Verify(File.ReadAllBytes(Path.Combine(state, "highest.signed.json")), LostSelfUpdate.Protocol.PublicKey));
@@ -100,7 +100,7 @@ namespace GarlaVio {
             }
             if (new FileInfo(overlay).Length != descriptor.Size || Integrity.Digest(overlay) != descriptor.Hash) throw new InvalidDataException("Patcher overlay hash mismatch");
             cancel.ThrowIfCancellationRequested();
-            PatcherPublicPath(data, app); PatcherPublicPath(data, overlay);
+            CheckPatcherPath(data, app); CheckPatcherPath(data, overlay);
             // File.Replace needs app.asar to exist. It comes from the runtime archive unpacked
             // just before this call. No backup is kept.
             File.Replace(overlay, app, null);
@@ -353,9 +353,9 @@ namespace GarlaVio {
         /// each segment escaped and the slashes kept.
         /// </summary>
         public static Uri FileUri(Release release, GameFile row) {
-            string base1 = InstallerTrust.PrincipalOrigin;
-            if (release.PlatformEpoch != 3) return new Uri(base1 + "files/" + string.Join("/", row.Name.Split('/').Select(Uri.EscapeDataString)));
-            return new Uri(base1 + "chunks/bundles/" + row.Hash + ".bin");
+            string origin = InstallerTrust.PrincipalOrigin;
+            if (release.PlatformEpoch != InstallerTrust.PlatformEpoch) return new Uri(origin + "files/" + string.Join("/", row.Name.Split('/').Select(Uri.EscapeDataString)));
+            return new Uri(origin + "chunks/bundles/" + row.Hash + ".bin");
         }
 
         public static async Task Prepare(string stage, string installed, IProgress<Status> progress, CancellationToken cancel, HttpClient suppliedClient = null) {
@@ -379,17 +379,17 @@ namespace GarlaVio {
                 // manifest from being older.
                 sequence = Math.Max(sequence, Integrity.Verify(File.ReadAllBytes(receiptPath), InstallerTrust.PublicKey, 0).Sequence);
             }
-            string legacyModules = Integrity.Child(installed, "lib/player_modules.inf");
-            legacyModules = Path.Combine(installed, ".lost-update-v2", "installed-release.signed.json");
-            if (Directory.Exists(Path.GetDirectoryName(legacyModules)) && (File.GetAttributes(Path.GetDirectoryName(legacyModules)) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Unsafe installed release metadata link");
-            if (File.Exists(legacyModules)) {
-                if ((File.GetAttributes(legacyModules) & FileAttributes.ReparsePoint) != 0 || new FileInfo(legacyModules).Length > 2 * 1024 * 1024L) throw new InvalidDataException("Unsafe installed release metadata");
-                sequence = Math.Max(sequence, Integrity.Verify(File.ReadAllBytes(legacyModules), InstallerTrust.PublicKey, 0, false).Sequence);
+            Integrity.Child(installed, "lib/player_modules.inf");
+            string installedRelease = Path.Combine(installed, ".lost-update-v2", "installed-release.signed.json");
+            if (Directory.Exists(Path.GetDirectoryName(installedRelease)) && (File.GetAttributes(Path.GetDirectoryName(installedRelease)) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Unsafe installed release metadata link");
+            if (File.Exists(installedRelease)) {
+                if ((File.GetAttributes(installedRelease) & FileAttributes.ReparsePoint) != 0 || new FileInfo(installedRelease).Length > 2 * 1024 * 1024L) throw new InvalidDataException("Unsafe installed release metadata");
+                sequence = Math.Max(sequence, Integrity.Verify(File.ReadAllBytes(installedRelease), InstallerTrust.PublicKey, 0, false).Sequence);
             }
             // A supplied client is disposed here too.
             using (var client = suppliedClient ?? Client()) {
-                const int smokeAttempts = 3;
-                for (int smokeAttempt = 0; smokeAttempt < smokeAttempts; smokeAttempt++) {
+                const int rounds = 3;
+                for (int round = 0; round < rounds; round++) {
                     byte[] manifestData = await Manifest(client, cancel).ConfigureAwait(false);
                     Release release = Integrity.Verify(manifestData, InstallerTrust.PublicKey, sequence, false);
                     List<GameFile> candidates = release.Files.ToList();
@@ -399,12 +399,12 @@ namespace GarlaVio {
                     long preservedBytes = candidates.Where(x => Integrity.Matches(Integrity.Child(data, x.Name), x)).Sum(x => x.Size);
                     // Headroom is 10% of total, clamped to between 1 MiB and 256 MiB. For example,
                     // 5 GB gives 256 MiB, and 4 MB gives 1 MiB.
-                    long maxBytes = Math.Max(1048576L, Math.Min(268435456L, total / 10));
-                    long largestDescriptor = candidates.Max(x => x.Size);
+                    long headroom = Math.Max(1048576L, Math.Min(268435456L, total / 10));
+                    long largestFile = candidates.Max(x => x.Size);
                     // Covers the missing bytes, one extra copy of the largest file for its
                     // partial, the headroom and two fixed allowances: the installed launcher and
                     // the launcher archive fetched in PrepareLauncher.
-                    long required = total - preservedBytes + largestDescriptor + maxBytes + InstallerTrust.InstalledLauncherSize + LauncherDownloadTrust.Size;
+                    long required = total - preservedBytes + largestFile + headroom + InstallerTrust.InstalledLauncherSize + LauncherDownloadTrust.Size;
                     // Decimal GB, rounded up. For example, 4.2e9 bytes reports 5 GB.
                     if (new DriveInfo(Path.GetPathRoot(stage)).AvailableFreeSpace < required) throw new IOException("Insufficient disk space. Choose a drive with at least " + Math.Ceiling(required / 1000000000.0) + " GB free.");
                     int cursor = -1;
@@ -458,8 +458,8 @@ namespace GarlaVio {
                             transferFailure = tasks.Where(x => x.IsFaulted).SelectMany(x => x.Exception.Flatten().InnerExceptions).FirstOrDefault(x => !(x is OperationCanceledException)) ?? new IOException("Download interrupted");
                         }
                     } finally { stop.Dispose(); }
-                    byte[] current1 = await Manifest(client, cancel).ConfigureAwait(false);
-                    Release currentRelease = Integrity.Verify(current1, InstallerTrust.PublicKey, release.Sequence, false);
+                    byte[] currentData = await Manifest(client, cancel).ConfigureAwait(false);
+                    Release currentRelease = Integrity.Verify(currentData, InstallerTrust.PublicKey, release.Sequence, false);
                     // If the manifest changed, the floor rises and the round restarts. Staged
                     // files that match the new rows are kept.
                     if (!currentRelease.Signed.SequenceEqual(manifestData)) {
@@ -475,8 +475,8 @@ namespace GarlaVio {
                     foreach (var row in candidates) if (!Integrity.Matches(Integrity.Child(data, row.Name), row)) throw new InvalidDataException("Staging verification failed");
                     await PrepareLauncher(stage, data, candidates, client, progress, cancel).ConfigureAwait(false);
                     // Checked once more after the launcher step, because that can take long.
-                    byte[] current2 = await Manifest(client, cancel).ConfigureAwait(false);
-                    Release latestRelease = Integrity.Verify(current2, InstallerTrust.PublicKey, release.Sequence, false);
+                    byte[] latestData = await Manifest(client, cancel).ConfigureAwait(false);
+                    Release latestRelease = Integrity.Verify(latestData, InstallerTrust.PublicKey, release.Sequence, false);
                     if (!latestRelease.Signed.SequenceEqual(manifestData)) {
                         sequence = latestRelease.Sequence;
                         continue;

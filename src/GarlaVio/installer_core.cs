@@ -84,16 +84,16 @@ namespace GarlaVio
       // parsed; no payload field is read until this passes.
       verifier.BlockUpdate(payloadBytes, 0, payloadBytes.Length); if (!verifier.VerifySignature(sig)) throw new InvalidDataException("Invalid game manifest signature");
       var payload = Json().Deserialize<Dictionary<string, object>>(Utf8.GetString(payloadBytes));
-      var row = new Release { Id = (string)payload["releaseId"], Sequence = SignedNumber(payload["sequence"]), Signed = signed }; if (SignedNumber(payload["version"]) != 1) throw new InvalidDataException("Manifest protocol");
+      var release = new Release { Id = (string)payload["releaseId"], Sequence = SignedNumber(payload["sequence"]), Signed = signed }; if (SignedNumber(payload["version"]) != 1) throw new InvalidDataException("Manifest protocol");
       // The checked cast throws OverflowException when the value does not fit in an int.
-      row.PlatformEpoch = payload.TryGetValue("platformEpoch", out object platformEpochValue) ? checked((int)SignedNumber(platformEpochValue)) : 0;
-      row.ChunkProtocol = payload.TryGetValue("chunkProtocol", out object chunkProtocolValue) ? checked((int)SignedNumber(chunkProtocolValue)) : 0;
+      release.PlatformEpoch = payload.TryGetValue("platformEpoch", out object platformEpochValue) ? checked((int)SignedNumber(platformEpochValue)) : 0;
+      release.ChunkProtocol = payload.TryGetValue("chunkProtocol", out object chunkProtocolValue) ? checked((int)SignedNumber(chunkProtocolValue)) : 0;
       // Without an explicit channel, ids ending in "_test" or containing "_experimental_" count as
       // "test". Only "main" is accepted.
-      row.Channel = payload.TryGetValue("channel", out object channelValue) ? (string)channelValue : row.Id.EndsWith("_test") || row.Id.Contains("_experimental_") ? "test" : "main";
-      if (row.Channel != InstallerTrust.Channel) throw new InvalidDataException("Signed installer channel mismatch");
-      if (row.PlatformEpoch != 0 && row.PlatformEpoch != InstallerTrust.PlatformEpoch) throw new InvalidDataException("Unknown platform epoch");
-      if (row.Sequence < minimum || !Regex.IsMatch(row.Id, @"\A[A-Za-z0-9_]+\z")) throw new InvalidDataException("Outdated or invalid game release");
+      release.Channel = payload.TryGetValue("channel", out object channelValue) ? (string)channelValue : release.Id.EndsWith("_test") || release.Id.Contains("_experimental_") ? "test" : "main";
+      if (release.Channel != InstallerTrust.Channel) throw new InvalidDataException("Signed installer channel mismatch");
+      if (release.PlatformEpoch != 0 && release.PlatformEpoch != InstallerTrust.PlatformEpoch) throw new InvalidDataException("Unknown platform epoch");
+      if (release.Sequence < minimum || !Regex.IsMatch(release.Id, @"\A[A-Za-z0-9_]+\z")) throw new InvalidDataException("Outdated or invalid game release");
       // Names are compared without regard to case, so names differing only in case count as
       // duplicates.
       var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -105,20 +105,20 @@ namespace GarlaVio
         // form Digest produces.
         ValidateName(g.Name); if (!names.Add(g.Name) || !Regex.IsMatch(g.Hash, @"\A[0-9a-f]{64}\z") || g.Size < 0 || g.Size > (2L << 30)) throw new InvalidDataException("Invalid or duplicate game file");
         if (g.Name.Equals("Lost_patcher.exe", StringComparison.OrdinalIgnoreCase) || g.Name.Equals("installation-release.json", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Reserved installer filename");
-        row.Files.Add(g);
+        release.Files.Add(g);
       }
       // The total size is capped at 32 GiB, and the main executable must be listed.
-      if (row.Files.Count > 4000 || row.Files.Sum(x => x.Size) > (32L << 30) || !names.Contains("bin_metin2.exe")) throw new InvalidDataException("Incomplete game release");
+      if (release.Files.Count > 4000 || release.Files.Sum(x => x.Size) > (32L << 30) || !names.Contains("bin_metin2.exe")) throw new InvalidDataException("Incomplete game release");
       var templates = new HashSet<string>(StringComparer.Ordinal);
       if (payload.TryGetValue("mutableTemplates", out object templatesValue)) {
         foreach (object raw in (System.Collections.IEnumerable)templatesValue) {
           var template = (Dictionary<string, object>)raw; string name = (string)template["fileName"], format = (string)template["format"];
           string expected = name == "config/loca.cfg" ? "locale" : name == "config/locale.cfg" ? "legacy-locale" :
             name == "config/mouse.cfg" || name == "mouse.cfg" ? "mouse" : null;
-          var file = row.Files.FirstOrDefault(x => x.Name == name);
+          var file = release.Files.FirstOrDefault(x => x.Name == name);
           // Templates are allowed only in epoch 3, at most four, and each must name a listed file.
           // The base64 seed is capped at 128 characters, which decodes to at most 96 bytes.
-          if (row.PlatformEpoch != InstallerTrust.PlatformEpoch || expected == null || format != expected || !templates.Add(name) || templates.Count > 4 || file == null ||
+          if (release.PlatformEpoch != InstallerTrust.PlatformEpoch || expected == null || format != expected || !templates.Add(name) || templates.Count > 4 || file == null ||
               ((string)template["initial"]).Length > 128) throw new InvalidDataException("Invalid signed preference policy");
           byte[] bytes = Convert.FromBase64String((string)template["initial"]);
           // Set before ValidPreference, because that method chooses its rules from this field.
@@ -126,9 +126,9 @@ namespace GarlaVio
           if (bytes.Length != file.Size || BytesDigest(bytes) != file.Hash || !ValidPreference(file, bytes)) throw new InvalidDataException("Invalid preference seed");
         }
       }
-      if (row.PlatformEpoch == InstallerTrust.PlatformEpoch) {
-        var indexes = row.Files.Where(x => Regex.IsMatch(x.Name, @"\Apack/[^/]+\.idx\z")).ToList();
-        bool authenticated = row.ChunkProtocol == 2 && row.Channel == InstallerTrust.Channel && indexes.Count != 0 &&
+      if (release.PlatformEpoch == InstallerTrust.PlatformEpoch) {
+        var indexes = release.Files.Where(x => Regex.IsMatch(x.Name, @"\Apack/[^/]+\.idx\z")).ToList();
+        bool authenticated = release.ChunkProtocol == 2 && release.Channel == InstallerTrust.Channel && indexes.Count != 0 &&
           names.Contains("pack/root.idx") && names.Contains("pack/root.data") &&
           names.Contains("lib/player_modules.inf") &&
           !indexes.Any(x => !names.Contains(x.Name.Substring(0, x.Name.Length - 4) + ".data") || !names.Contains(x.Name + ".sig"));
@@ -139,7 +139,7 @@ namespace GarlaVio
           if (names.Contains(critical) && !templates.Contains(critical)) throw new InvalidDataException("Missing signed preference policy");
       }
       else if (!allowLegacyFloor || !names.Contains("pack/root.idx") || !names.Contains("pack/root.data")) throw new InvalidDataException("Unsupported legacy platform");
-      return row;
+      return release;
     }
 
     /// <summary>
