@@ -13,9 +13,6 @@ namespace GarlaVio
 		public const int PlatformEpoch = 3;
 		public const string Channel = "main";
 		public static readonly bool SmokeOnly;
-		static InstallerTrust()
-		{
-		}
 	}
 
 	internal static class LauncherDownloadTrust

@@ -35,7 +35,7 @@ namespace GarlaVio {
                 request.Headers.AcceptEncoding.Add(new StringWithQualityHeaderValue("identity"));
                 request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
                 HttpResponseMessage response = null;
-                var abort = (Action)(() => response.Dispose());
+                Action abort = () => response.Dispose();
                 response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, operation.Token).ConfigureAwait(false);
                 using (response) {
                     if (response.StatusCode != HttpStatusCode.OK || response.RequestMessage.RequestUri.AbsoluteUri != url || response.Content.Headers.ContentEncoding.Count != 0) throw new InvalidDataException("Invalid patcher HTTP response");

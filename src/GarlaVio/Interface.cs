@@ -49,7 +49,7 @@ public sealed class DownloadWindow:Form
   // itself once Prepare returns. Exit codes are 0 for success, 2 for cancel and 1 for any other
   // failure, whose message goes to error.txt in the stage folder. Preview windows start finished,
   // so they close freely.
-  FormClosing+=(s,e)=>{if(!finished){cancellation.Cancel();cancel.Enabled=false;e.Cancel=true;}};Shown+=async(s,e)=>{LostTheme.DarkTitle(this);if(preview)return;Action<Status> updateProgress=Display;IProgress<Status> progress=new Progress<Status>(updateProgress);try{await Downloader.Prepare(stage,installed,progress,cancellation.Token);Result=0;}catch(OperationCanceledException){Result=2;}catch(Exception ex){Directory.CreateDirectory(stage);File.WriteAllText(Path.Combine(stage,"error.txt"),ex.Message);Result=1;}finished=true;Close();};LayoutTheme();
+  FormClosing+=(s,e)=>{if(!finished){cancellation.Cancel();cancel.Enabled=false;e.Cancel=true;}};Shown+=async(s,e)=>{LostTheme.DarkTitle(this);if(preview)return;IProgress<Status> progress=new Progress<Status>(Display);try{await Downloader.Prepare(stage,installed,progress,cancellation.Token);Result=0;}catch(OperationCanceledException){Result=2;}catch(Exception ex){Directory.CreateDirectory(stage);File.WriteAllText(Path.Combine(stage,"error.txt"),ex.Message);Result=1;}finished=true;Close();};LayoutTheme();
  }
  string Local(string english,string arabic,string french)=>language=="arabic"?arabic:language=="french"?french:english;
  void ResetWatchText(){watch.Text=Local("Watch trailer","شاهد عرض LOST","Voir la bande-annonce");}

@@ -40,8 +40,7 @@ namespace GarlaVio
 					return "unavailable " + LastError;
 				// Native states 1, 2 and 3 map to stopped, playing and paused. Any other value
 				// reads as loading.
-				int state = LostVideoState(player);
-				switch (state)
+				switch (LostVideoState(player))
 				{
 				case 1: return "stopped";
 				case 2: return "playing";
